@@ -148,7 +148,7 @@ namespace Minotor.selneRio.Tools
 					foreach (XmlNode node in nodes)
 					{
 						if (!updates.ContainsKey(node.SelectSingleNode("description").InnerText) &&
-							!files.Contains(m_path + @"\" + node.SelectSingleNode("add").InnerText.Replace("/",@"\")))
+							!files.Contains(m_path + Path.DirectorySeparatorChar + node.SelectSingleNode("add").InnerText.Replace('/', Path.DirectorySeparatorChar)))
 						{
 							caption = "New update for " + node.SelectSingleNode("description").InnerText;
 							this.m_form.Invoke(this.m_form.m_DelegateAddString, new object[] { caption, Brushes.Black });
