@@ -455,7 +455,7 @@ namespace Minotor.selneRio.Tools
 					updateProcess.DownloadFiles();
 
 					updateProcess.ExtractFiles();
-					AddString("All Done!", System.Drawing.Brushes.Black);
+					this.Invoke(m_DelegateAddString, new object[] { "All Done!", System.Drawing.Brushes.Black });
 					lblMessage.Text    = "Update process complete!";
 					if (updateProcess.failed==false) MessageBox.Show(this, "Updates have been installed, your copy of selneRio is now up-to-date!", "Update Complete", MessageBoxButtons.OK, MessageBoxIcon.Information);
 					else 
