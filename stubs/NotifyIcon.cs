@@ -27,6 +27,8 @@ namespace HansBlomme.Windows.Forms
 		public NotifyIcon(IContainer container)
 		{
 			icon = new System.Windows.Forms.NotifyIcon(container);
+			// Under Mono its finalizer touches the closed display when the form was never disposed.
+			GC.SuppressFinalize(icon);
 			context = SynchronizationContext.Current;
 			icon.BalloonTipClicked += new EventHandler(icon_BalloonTipClicked);
 			icon.DoubleClick += new EventHandler(icon_DoubleClick);
