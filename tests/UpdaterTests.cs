@@ -59,7 +59,7 @@ public class UpdaterTests
 		return folder;
 	}
 
-	// An update site folder with the update list made of the given entries.
+	// An update site folder with the update list made of the given entries; earlier downloads are cleared.
 	static string NewSite(params string[] updates)
 	{
 		string folder = NewFolder();
