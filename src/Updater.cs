@@ -293,26 +293,27 @@ namespace Minotor.selneRio.Tools
 
 		public bool ExtractFile(string ef)
 		{
+			FileStream streamWriter = null;
+			ZipInputStream s = null;
+			string bak = null;
 			try
 			{
-				FileStream streamWriter = null;
 				// unzip the temp file and copy it to the old file...
-				ZipInputStream s = new ZipInputStream(File.Open(tmps[ef].ToString(), FileMode.Open));
+				s = new ZipInputStream(File.Open(tmps[ef].ToString(), FileMode.Open));
 				ZipEntry theEntry;
 				while ((theEntry = s.GetNextEntry()) != null) 
 				{  
 					if (Path.GetFileName(theEntry.Name) != String.Empty)
 					{
-						string ext = Path.GetExtension(keyFiles[ef].ToString());
 						// Create the file
 						try
 						{
 							if (File.Exists(keyFiles[ef].ToString()))
 							{
-								File.Copy(keyFiles[ef].ToString(), keyFiles[ef].ToString().Replace(ext,"bak"), true);
+								bak = Path.ChangeExtension(keyFiles[ef].ToString(), "bak");
+								File.Copy(keyFiles[ef].ToString(), bak, true);
 								File.Delete(keyFiles[ef].ToString());
 								streamWriter = File.Create(keyFiles[ef].ToString());
-								File.Delete(keyFiles[ef].ToString().Replace(ext, "bak"));
 							}
 							else
 							{
@@ -339,6 +340,7 @@ namespace Minotor.selneRio.Tools
 							}
 						}
 						streamWriter.Close();
+						if (bak != null) File.Delete(bak);
 					}
 				}
 				s.Close();
@@ -346,7 +348,21 @@ namespace Minotor.selneRio.Tools
 				File.Delete(tmps[ef].ToString());
 				return true;
 			}
-			catch{return false;}
+			catch
+			{
+				// a file still open was not all written: remove it and put the old one back...
+				if (streamWriter != null && streamWriter.CanWrite)
+				{
+					streamWriter.Close();
+					File.Delete(keyFiles[ef].ToString());
+					if (bak != null && File.Exists(bak)) File.Move(bak, keyFiles[ef].ToString());
+				}
+				return false;
+			}
+			finally
+			{
+				if (s != null) s.Close();
+			}
 		}
 
 		#endregion Thread Methods

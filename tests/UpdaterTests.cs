@@ -199,14 +199,21 @@ public class UpdaterTests
 	}
 
 	[Fact]
-	public void Install_of_a_damaged_zip_fails()
+	public void Install_of_a_damaged_zip_fails_and_keeps_the_old_file()
 	{
-		string site = NewSite(Update("Stubs.dll", "1.0.1.0", "Stubs", "damaged.zip"));
+		string site = NewSite(
+			Update("Stubs.dll", "1.0.1.0", "Stubs", "cut.zip"),
+			Update("New.dll", "1.0.0.0", "New plug-in", "damaged.zip", "New.dll"));
+		Random random = new Random(1);
+		Zip(Path.Combine(site, "cut.zip"), "Stubs.dll", new string(Enumerable.Range(0, 20000).Select(i => (char)random.Next('a', 'z')).ToArray()));
+		using (FileStream zip = File.OpenWrite(Path.Combine(site, "cut.zip"))) zip.SetLength(zip.Length / 2);
 		File.WriteAllText(Path.Combine(site, "damaged.zip"), "not a zip");
+		string install = NewInstall("");
+		byte[] old = File.ReadAllBytes(Path.Combine(install, "Stubs.dll"));
 		using (new UpdateSite(site))
 		using (Progress form = new Progress())
 		{
-			Updater updater = NewUpdater(form, NewInstall(""));
+			Updater updater = NewUpdater(form, install);
 			updater.ScanAssemblies();
 			updater.DownloadFiles();
 			Assert.False(updater.failed);
@@ -214,6 +221,10 @@ public class UpdaterTests
 
 			Assert.True(updater.failed);
 			Assert.Equal("Failed.", LineAfter(form, "Updating Stubs..."));
+			Assert.Equal("Failed.", LineAfter(form, "Updating New plug-in..."));
+			Assert.Equal(old, File.ReadAllBytes(Path.Combine(install, "Stubs.dll")));
+			Assert.False(File.Exists(Path.Combine(install, "New.dll")));
 		}
 	}
+
 }
