@@ -101,6 +101,7 @@ namespace Minotor.selneRio.Tools
 						}
 						catch {}
 					}
+					reader.Close();
 					// log onto the net and check for updates...
 					caption = "Checking for available updates...";
 					this.m_form.Invoke(this.m_form.m_DelegateCaption, new object[] { caption, Color.Black });
