@@ -327,8 +327,12 @@ namespace Minotor.selneRio.Tools
 
 			catch 
 			{
-				lblMessage.Text="Waiting for an internet connection...";
-				timer1.Start();
+				// an aborted check may end after the window has gone...
+				if (IsHandleCreated) this.Invoke(new MethodInvoker(delegate
+				{
+					lblMessage.Text="Waiting for an internet connection...";
+					timer1.Start();
+				}));
 				return false;
 			}
 		}
@@ -337,33 +341,39 @@ namespace Minotor.selneRio.Tools
 		{
 			if (! CheckConnection()) 
 			{
-				EnableMenu(true);
+				this.Invoke(new MethodInvoker(delegate { EnableMenu(true); }));
 				return;
 			}
-			timer1.Stop();
-			timer1.Enabled = false;
+			this.Invoke(new MethodInvoker(delegate
+			{
+				timer1.Stop();
+				timer1.Enabled = false;
 
-			EnableMenu(false);
+				EnableMenu(false);
+			}));
 
 			updateProcess = new Updater(m_EventStopThread, m_EventThreadStopped, this, selneRioPath);
 
-			notifyIcon1.Text = "selneRio Updater [Scanning Assemblies]";
+			this.Invoke(new MethodInvoker(delegate { notifyIcon1.Text = "selneRio Updater [Scanning Assemblies]"; }));
 			updateProcess.ScanAssemblies();
 			if (lstDetails.Items.Count > 0) 
 			{
-				notifyIcon1.Text  = "selneRio Updater [Downloading Updates]";
+				this.Invoke(new MethodInvoker(delegate { notifyIcon1.Text  = "selneRio Updater [Downloading Updates]"; }));
 				updateProcess.DownloadFiles();
-				notifyIcon1.Text  = "selneRio Updater";
-				if ( updateProcess.failed == false) notifyIcon1.ShowBalloon(HansBlomme.Windows.Forms.NotifyIcon.EBalloonIcon.Info,"Updates are available and ready to be installed!","selneRio",30);
-				else notifyIcon1.ShowBalloon(HansBlomme.Windows.Forms.NotifyIcon.EBalloonIcon.Info,"Updates are available and ready to be installed, although one or more updates failed to download sucessfully!","selneRio",30);
-				lblMessage.Text="Updates are available, click Update to install";
-				EnableMenu(true);
-				btnOk.Text = "Update";
+				this.Invoke(new MethodInvoker(delegate
+				{
+					notifyIcon1.Text  = "selneRio Updater";
+					if ( updateProcess.failed == false) notifyIcon1.ShowBalloon(HansBlomme.Windows.Forms.NotifyIcon.EBalloonIcon.Info,"Updates are available and ready to be installed!","selneRio",30);
+					else notifyIcon1.ShowBalloon(HansBlomme.Windows.Forms.NotifyIcon.EBalloonIcon.Info,"Updates are available and ready to be installed, although one or more updates failed to download sucessfully!","selneRio",30);
+					lblMessage.Text="Updates are available, click Update to install";
+					EnableMenu(true);
+					btnOk.Text = "Update";
+				}));
 			}
 			else 
 			{
 				autoClose = true;
-				ThreadFinished();
+				this.Invoke(m_DelegateThreadFinished);
 			}
 		}
 
@@ -373,7 +383,7 @@ namespace Minotor.selneRio.Tools
 			bool wasRunning;
 			DialogResult response=new DialogResult();
 
-			EnableMenu(false);
+			this.Invoke(new MethodInvoker(delegate { EnableMenu(false); }));
 
 			// Checks Is selneRio running if so close it.
 			wasRunning = selneRioProcess(false);
@@ -389,12 +399,18 @@ namespace Minotor.selneRio.Tools
 			{
 				if (wasRunning==true) selneRioProcess(true);
 				this.Update();
-				notifyIcon1.Text  = "selneRio Updater [Updateing Assemblies]";
-				lblMessage.Text = "Updateing...";
+				this.Invoke(new MethodInvoker(delegate
+				{
+					notifyIcon1.Text  = "selneRio Updater [Updateing Assemblies]";
+					lblMessage.Text = "Updateing...";
+				}));
 				updateProcess.ExtractFiles();//Processes the downloaded files
-				notifyIcon1.Text  = "selneRio Updater";
-				AddString("All Done!", System.Drawing.Brushes.Black);
-				lblMessage.Text    = "Update process complete!";
+				this.Invoke(new MethodInvoker(delegate
+				{
+					notifyIcon1.Text  = "selneRio Updater";
+					AddString("All Done!", System.Drawing.Brushes.Black);
+					lblMessage.Text    = "Update process complete!";
+				}));
 				
 				if (this.WindowState==FormWindowState.Minimized) 
 				{
@@ -420,7 +436,7 @@ namespace Minotor.selneRio.Tools
 			}
 			if ( updateProcess.failed==true)  autoClose = false;
 			else  autoClose = true;
-			ThreadFinished();
+			this.Invoke(m_DelegateThreadFinished);
 		}
 
 
@@ -456,7 +472,7 @@ namespace Minotor.selneRio.Tools
 
 					updateProcess.ExtractFiles();
 					this.Invoke(m_DelegateAddString, new object[] { "All Done!", System.Drawing.Brushes.Black });
-					lblMessage.Text    = "Update process complete!";
+					this.Invoke(new MethodInvoker(delegate { lblMessage.Text    = "Update process complete!"; }));
 					if (updateProcess.failed==false) MessageBox.Show(this, "Updates have been installed, your copy of selneRio is now up-to-date!", "Update Complete", MessageBoxButtons.OK, MessageBoxIcon.Information);
 					else 
 					{
@@ -481,7 +497,7 @@ namespace Minotor.selneRio.Tools
 				autoClose = true;
 			}
 			if (updateProcess.failed == true) autoClose = false;
-			ThreadFinished();
+			this.Invoke(m_DelegateThreadFinished);
 		}
 		
 		private void StopThread()

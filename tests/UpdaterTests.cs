@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -92,6 +93,63 @@ public class UpdaterTests
 	{
 		IntPtr handle = form.Handle;
 		return new Updater(new ManualResetEvent(false), new ManualResetEvent(false), form, installFolder);
+	}
+
+	// The window as Main starts it with no argument, for the given install folder.
+	static Progress NewWindow(string installFolder, out Button button)
+	{
+		Progress form = new Progress();
+		typeof(Progress).GetField("selneRioPath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, installFolder);
+		button = (Button)form.Controls.Find("btnOk", true)[0];
+		return form;
+	}
+
+	// Runs the window on this thread until it closes, answering each message box with its first
+	// button (OK or Yes) and taking each step once it returns true; false if still open after 30 s.
+	static bool Run(Progress form, params Func<bool>[] steps)
+	{
+		int next = 0;
+		bool stepping = false, closed = true;
+		Exception error = null;
+		DateTime end = DateTime.Now.AddSeconds(30);
+		using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 })
+		{
+			timer.Tick += delegate
+			{
+				for (int i = Application.OpenForms.Count - 1; i >= 0; i--)
+				{
+					Form box = Application.OpenForms[i];
+					if (box.GetType().DeclaringType == typeof(MessageBox) && box.Visible) box.Invoke(new MethodInvoker(((Button)box.Controls[0]).PerformClick));
+				}
+				// a step runs outside the tick, so that the boxes it opens are answered
+				if (!stepping && next < steps.Length && form.IsHandleCreated)
+				{
+					stepping = true;
+					form.BeginInvoke(new MethodInvoker(delegate
+					{
+						try
+						{
+							if (steps[next]()) next++;
+						}
+						catch (Exception e)
+						{
+							error = e;
+						}
+						stepping = false;
+					}));
+				}
+				if (error != null || DateTime.Now > end)
+				{
+					closed = false;
+					timer.Stop();
+					form.Close();
+				}
+			};
+			timer.Start();
+			Application.Run(form);
+		}
+		if (error != null) throw new Exception("A step failed", error);
+		return closed;
 	}
 
 	static string[] Lines(Progress form)
@@ -227,4 +285,30 @@ public class UpdaterTests
 		}
 	}
 
+	[Fact]
+	public void Background_run_downloads_and_offers_the_updates()
+	{
+		string site = NewSite(Update("New.dll", "1.0.0.0", "New plug-in", "new.zip", "New.dll"));
+		Zip(Path.Combine(site, "new.zip"), "New.dll", "new plug-in");
+		// a change of the window from the worker thread throws there, and Update is never offered
+		Control.CheckForIllegalCrossThreadCalls = true;
+		try
+		{
+			using (new UpdateSite(site))
+			using (Progress form = NewWindow(NewInstall(""), out Button button))
+			{
+				Assert.True(Run(form, () =>
+				{
+					if (button.Text != "Update") return false;
+					form.Close();
+					return true;
+				}));
+			}
+		}
+		finally
+		{
+			Control.CheckForIllegalCrossThreadCalls = false;
+		}
+		Assert.True(File.Exists(Path.Combine(Downloads, "new.zip")));
+	}
 }
