@@ -425,8 +425,8 @@ namespace Minotor.selneRio.Tools
 						response = MessageBox.Show(this, "selneRio was unable to update one or more components, do you want to try and update these components again now?\n\nIf the problem persists, please contact selneRio support.", "Update Partially Completed", MessageBoxButtons.YesNo, MessageBoxIcon.Information);
 						if (response== DialogResult.Yes) 
 						{
-							mnuClear_Click(null, null);
-							Progress_Load(null, null);
+							this.Invoke(new EventHandler(mnuClear_Click), new object[] { null, null });
+							this.Invoke(new EventHandler(Progress_Load), new object[] { null, null });
 							return;
 						}
 
@@ -479,8 +479,8 @@ namespace Minotor.selneRio.Tools
 						response = MessageBox.Show(this, "selneRio was unable to update one or more components, do you want to try and update these components again now?\n\nIf the problem persists, please contact selneRio support.", "Update Partially Completed", MessageBoxButtons.YesNo, MessageBoxIcon.Information);
 						if (response== DialogResult.Yes) 
 						{
-							mnuClear_Click(null, null);
-							Progress_Load(null, null);
+							this.Invoke(new EventHandler(mnuClear_Click), new object[] { null, null });
+							this.Invoke(new EventHandler(Progress_Load), new object[] { null, null });
 							return;
 						}
 					}
@@ -566,7 +566,8 @@ namespace Minotor.selneRio.Tools
 			else if (btnOk.Text == "Update")
 			{
 				btnOk.Text = "Cancel";
-				BackgroundThreadUpdate();
+				m_WorkerThread  = new Thread( new ThreadStart( BackgroundThreadUpdate ) );
+				m_WorkerThread.Start();
 			}
 			else
 			{
@@ -648,7 +649,8 @@ namespace Minotor.selneRio.Tools
 
 		private void mnuClear_Click(object sender, System.EventArgs e)
 		{
-			if (!m_WorkerThread.IsAlive) 
+			// with no sender it is the update process's own retry, which clears its downloads first
+			if (!m_WorkerThread.IsAlive || sender == null) 
 			{
 				btnOk.Text = "Close";
 				try 

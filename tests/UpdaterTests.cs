@@ -311,4 +311,38 @@ public class UpdaterTests
 		}
 		Assert.True(File.Exists(Path.Combine(Downloads, "new.zip")));
 	}
+
+	[Fact]
+	public void Update_installs_on_a_worker_thread_and_a_retry_fetches_the_update_again()
+	{
+		string install = NewInstall("");
+		string site = NewSite(Update("New.dll", "1.0.0.0", "New plug-in", "new.zip", "New.dll"));
+		// the first install fails; the site then holds a good zip, and the prompt's Yes retries
+		File.WriteAllText(Path.Combine(site, "new.zip"), "not a zip");
+		string afterClick = null;
+		using (new UpdateSite(site))
+		using (Progress form = NewWindow(install, out Button button))
+		{
+			Assert.True(Run(form,
+				() =>
+				{
+					if (button.Text != "Update") return false;
+					Zip(Path.Combine(site, "new.zip"), "New.dll", "new plug-in");
+					form.Show();
+					form.WindowState = FormWindowState.Normal;
+					button.PerformClick();
+					return true;
+				},
+				() =>
+				{
+					if (button.Text != "Update") return false;
+					button.PerformClick();
+					afterClick = button.Text;
+					return true;
+				}));
+		}
+		// the click returns while the install runs, with Cancel offered
+		Assert.Equal("Cancel", afterClick);
+		Assert.Equal("new plug-in", File.ReadAllText(Path.Combine(install, "New.dll")));
+	}
 }
