@@ -268,6 +268,8 @@ namespace Minotor.selneRio.Tools
 		{
 			EnableMenu(false);
 			btnOk.Text              = "Cancel"; 
+			lstDetails.Items.Clear();
+			brushColours.Clear();
 			m_EventStopThread.Reset();
 			m_EventThreadStopped.Reset();
 			if (background==true)

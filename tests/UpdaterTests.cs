@@ -345,4 +345,21 @@ public class UpdaterTests
 		Assert.Equal("Cancel", afterClick);
 		Assert.Equal("new plug-in", File.ReadAllText(Path.Combine(install, "New.dll")));
 	}
+
+	[Fact]
+	public void Restart_after_the_updates_are_withdrawn_closes()
+	{
+		string site = NewSite(Update("New.dll", "1.0.0.0", "New plug-in", "new.zip", "New.dll"));
+		using (new UpdateSite(site))
+		using (Progress form = NewWindow(NewInstall(""), out Button button))
+		{
+			Assert.True(Run(form, () =>
+			{
+				if (button.Text != "Update") return false;
+				File.WriteAllText(Path.Combine(site, "eg2_cfg", "egn2_3_updates.xml"), "<updates></updates>");
+				form.ContextMenu.MenuItems[1].PerformClick();
+				return true;
+			}));
+		}
+	}
 }
