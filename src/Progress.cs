@@ -551,7 +551,7 @@ namespace Minotor.selneRio.Tools
 
 		private void btnOk_Click(object sender, System.EventArgs e)
 		{
-			if (btnOk.Text == "Cancel") 
+			if (btnOk.Text == "Cancel" && m_WorkerThread.IsAlive) 
 			{
 				m_WorkerThread.Suspend();
 				if (DialogResult.Yes == MessageBox.Show("selneRio has not finished updating, stop update now?", "Cancel Update", MessageBoxButtons.YesNo, MessageBoxIcon.Question)) 
@@ -639,6 +639,7 @@ namespace Minotor.selneRio.Tools
 		{
 			btnOk.Text = "Cancel";
 			btnOk_Click(null, null);
+			if (btnOk.Text == "Close") btnOk_Click(null, null);
 		}
 
 		private static bool background = true;

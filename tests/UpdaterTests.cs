@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
@@ -358,6 +359,38 @@ public class UpdaterTests
 				if (button.Text != "Update") return false;
 				File.WriteAllText(Path.Combine(site, "eg2_cfg", "egn2_3_updates.xml"), "<updates></updates>");
 				form.ContextMenu.MenuItems[1].PerformClick();
+				return true;
+			}));
+		}
+	}
+
+	[Fact]
+	public void Tray_exit_closes_the_window_during_and_after_a_run()
+	{
+		string install = NewInstall("");
+		FieldInfo exit = typeof(Progress).GetField("mnuExit", BindingFlags.NonPublic | BindingFlags.Instance);
+		// during: the update site takes the connection and never answers
+		TcpListener silent = new TcpListener(IPAddress.Loopback, 80);
+		silent.Start();
+		try
+		{
+			using (Progress form = NewWindow(install, out _))
+			{
+				Assert.True(Run(form, () => { ((MenuItem)exit.GetValue(form)).PerformClick(); return true; }));
+			}
+		}
+		finally
+		{
+			silent.Stop();
+		}
+		// after: updates are offered and the worker has finished
+		using (new UpdateSite(NewSite(Update("New.dll", "1.0.0.0", "New plug-in", "new.zip", "New.dll"))))
+		using (Progress form = NewWindow(install, out Button button))
+		{
+			Assert.True(Run(form, () =>
+			{
+				if (button.Text != "Update") return false;
+				((MenuItem)exit.GetValue(form)).PerformClick();
 				return true;
 			}));
 		}
