@@ -627,7 +627,6 @@ namespace Minotor.selneRio.Tools
 				m_WorkerThread  = new Thread( new ThreadStart( BackgroundThread ) );
 				m_WorkerThread.Start();
 			}
-			else BackgroundThread();
 		}
 
 		private void Progress_Closing(object sender, System.ComponentModel.CancelEventArgs e)
