@@ -591,6 +591,7 @@ namespace Minotor.selneRio.Tools
 				// The brush colour will come from the array
 				Brush MyBrush = (Brush)brushColours[e.Index];
 				e.Graphics.DrawString(lstDetails.Items[e.Index].ToString(),ListFont, MyBrush, e.Bounds, System.Drawing.StringFormat.GenericDefault);
+				ListFont.Dispose();
 				e.DrawFocusRectangle();
 			}
 			catch {}
