@@ -474,7 +474,7 @@ namespace Minotor.selneRio.Tools
 
 					updateProcess.ExtractFiles();
 					this.Invoke(m_DelegateAddString, new object[] { "All Done!", System.Drawing.Brushes.Black });
-					this.Invoke(new MethodInvoker(delegate { lblMessage.Text    = "Update process complete!"; }));
+					this.Invoke(m_DelegateCaption, new object[] { "Update process complete!", Color.Black });
 					if (updateProcess.failed==false) MessageBox.Show(this, "Updates have been installed, your copy of selneRio is now up-to-date!", "Update Complete", MessageBoxButtons.OK, MessageBoxIcon.Information);
 					else 
 					{
