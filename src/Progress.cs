@@ -34,13 +34,13 @@ namespace Minotor.selneRio.Tools
 		private System.Windows.Forms.Button btnOk;
 		private HansBlomme.Windows.Forms.NotifyIcon notifyIcon1;
 		private System.Windows.Forms.Timer timer1;
-		private System.Windows.Forms.ContextMenu contextMenu1;
+		private System.Windows.Forms.ContextMenu mnuTray;
 		private System.Windows.Forms.MenuItem mnuOpen;
 		private System.Windows.Forms.MenuItem mnuExit;
-		private System.Windows.Forms.ContextMenu contextMenu2;
+		private System.Windows.Forms.ContextMenu mnuOptions;
 		private System.Windows.Forms.MenuItem mnuClear;
 		private System.Windows.Forms.MenuItem mnuRestart;
-		private System.Windows.Forms.Label label1;
+		private System.Windows.Forms.Label lblOptions;
 		private System.ComponentModel.IContainer components;
 
 		private bool autoClose=false;
@@ -96,14 +96,14 @@ namespace Minotor.selneRio.Tools
 			this.helpProvider1 = new System.Windows.Forms.HelpProvider();
 			this.btnOk = new System.Windows.Forms.Button();
 			this.notifyIcon1 = new HansBlomme.Windows.Forms.NotifyIcon(this.components);
-			this.contextMenu1 = new System.Windows.Forms.ContextMenu();
+			this.mnuTray = new System.Windows.Forms.ContextMenu();
 			this.mnuOpen = new System.Windows.Forms.MenuItem();
 			this.mnuExit = new System.Windows.Forms.MenuItem();
 			this.timer1 = new System.Windows.Forms.Timer(this.components);
-			this.contextMenu2 = new System.Windows.Forms.ContextMenu();
+			this.mnuOptions = new System.Windows.Forms.ContextMenu();
 			this.mnuClear = new System.Windows.Forms.MenuItem();
 			this.mnuRestart = new System.Windows.Forms.MenuItem();
-			this.label1 = new System.Windows.Forms.Label();
+			this.lblOptions = new System.Windows.Forms.Label();
 			this.SuspendLayout();
 			// 
 			// lblMessage
@@ -168,16 +168,16 @@ namespace Minotor.selneRio.Tools
 			// 
 			// notifyIcon1
 			// 
-			this.notifyIcon1.ContextMenu = this.contextMenu1;
+			this.notifyIcon1.ContextMenu = this.mnuTray;
 			this.notifyIcon1.Icon = ((System.Drawing.Icon)(resources.GetObject("notifyIcon1.Icon")));
 			this.notifyIcon1.Text = "selneRio Updater";
 			this.notifyIcon1.Visible = true;
 			this.notifyIcon1.BalloonClick += new HansBlomme.Windows.Forms.NotifyIcon.BalloonClickEventHandler(this.notifyIcon1_BalloonClick);
 			this.notifyIcon1.DoubleClick += new HansBlomme.Windows.Forms.NotifyIcon.DoubleClickEventHandler(this.notifyIcon1_DoubleClick);
 			// 
-			// contextMenu1
+			// mnuTray
 			// 
-			this.contextMenu1.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+			this.mnuTray.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
 																						 this.mnuOpen,
 																						 this.mnuExit});
 			// 
@@ -199,9 +199,9 @@ namespace Minotor.selneRio.Tools
 			this.timer1.Interval = 120000;
 			this.timer1.Tick += new System.EventHandler(this.timer1_Tick);
 			// 
-			// contextMenu2
+			// mnuOptions
 			// 
-			this.contextMenu2.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+			this.mnuOptions.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
 																						 this.mnuClear,
 																						 this.mnuRestart});
 			// 
@@ -217,22 +217,22 @@ namespace Minotor.selneRio.Tools
 			this.mnuRestart.Text = "Restart update process";
 			this.mnuRestart.Click += new System.EventHandler(this.mnuRestart_Click);
 			// 
-			// label1
+			// lblOptions
 			// 
-			this.label1.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((System.Byte)(0)));
-			this.label1.ForeColor = System.Drawing.Color.DimGray;
-			this.label1.Location = new System.Drawing.Point(8, 224);
-			this.label1.Name = "label1";
-			this.label1.Size = new System.Drawing.Size(128, 16);
-			this.label1.TabIndex = 5;
-			this.label1.Text = "Right click for options...";
+			this.lblOptions.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((System.Byte)(0)));
+			this.lblOptions.ForeColor = System.Drawing.Color.DimGray;
+			this.lblOptions.Location = new System.Drawing.Point(8, 224);
+			this.lblOptions.Name = "lblOptions";
+			this.lblOptions.Size = new System.Drawing.Size(128, 16);
+			this.lblOptions.TabIndex = 5;
+			this.lblOptions.Text = "Right click for options...";
 			// 
 			// Progress
 			// 
 			this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
 			this.ClientSize = new System.Drawing.Size(344, 248);
-			this.ContextMenu = this.contextMenu2;
-			this.Controls.Add(this.label1);
+			this.ContextMenu = this.mnuOptions;
+			this.Controls.Add(this.lblOptions);
 			this.Controls.Add(this.btnOk);
 			this.Controls.Add(this.lstDetails);
 			this.Controls.Add(this.lblUpd);
