@@ -292,7 +292,7 @@ namespace Minotor.selneRio.Tools
 			catch {}
 		}
 
-		public bool ExtractFile(string ef)
+		public bool ExtractFile(string file)
 		{
 			FileStream streamWriter = null;
 			ZipInputStream s = null;
@@ -300,7 +300,7 @@ namespace Minotor.selneRio.Tools
 			try
 			{
 				// unzip the temp file and copy it to the old file...
-				s = new ZipInputStream(File.Open(tmps[ef].ToString(), FileMode.Open));
+				s = new ZipInputStream(File.Open(tmps[file].ToString(), FileMode.Open));
 				ZipEntry theEntry;
 				while ((theEntry = s.GetNextEntry()) != null) 
 				{  
@@ -309,16 +309,16 @@ namespace Minotor.selneRio.Tools
 						// Create the file
 						try
 						{
-							if (File.Exists(keyFiles[ef].ToString()))
+							if (File.Exists(keyFiles[file].ToString()))
 							{
-								bak = Path.ChangeExtension(keyFiles[ef].ToString(), "bak");
-								File.Copy(keyFiles[ef].ToString(), bak, true);
-								File.Delete(keyFiles[ef].ToString());
-								streamWriter = File.Create(keyFiles[ef].ToString());
+								bak = Path.ChangeExtension(keyFiles[file].ToString(), "bak");
+								File.Copy(keyFiles[file].ToString(), bak, true);
+								File.Delete(keyFiles[file].ToString());
+								streamWriter = File.Create(keyFiles[file].ToString());
 							}
 							else
 							{
-								streamWriter = File.Create(keyFiles[ef].ToString());
+								streamWriter = File.Create(keyFiles[file].ToString());
 							}
 						}
 						catch 
@@ -327,7 +327,7 @@ namespace Minotor.selneRio.Tools
 						}
 					
 						int size = 2048;
-						byte[] data = new byte[2048];
+						byte[] data = new byte[size];
 						while (true) 
 						{
 							size = s.Read(data, 0, data.Length);
@@ -346,7 +346,7 @@ namespace Minotor.selneRio.Tools
 				}
 				s.Close();
 				// delete the temp file...
-				File.Delete(tmps[ef].ToString());
+				File.Delete(tmps[file].ToString());
 				return true;
 			}
 			catch
@@ -355,8 +355,8 @@ namespace Minotor.selneRio.Tools
 				if (streamWriter != null && streamWriter.CanWrite)
 				{
 					streamWriter.Close();
-					File.Delete(keyFiles[ef].ToString());
-					if (bak != null && File.Exists(bak)) File.Move(bak, keyFiles[ef].ToString());
+					File.Delete(keyFiles[file].ToString());
+					if (bak != null && File.Exists(bak)) File.Move(bak, keyFiles[file].ToString());
 				}
 				return false;
 			}
