@@ -89,10 +89,10 @@ public class UpdaterTests
 		}
 	}
 
-	// The window and updater as Progress joins them, on this thread.
+	// The window and updater as Progress joins them, on this thread; the updater's Invoke needs the window's handle.
 	static Updater NewUpdater(Progress form, string installFolder)
 	{
-		IntPtr handle = form.Handle;
+		_ = form.Handle;
 		return new Updater(new ManualResetEvent(false), new ManualResetEvent(false), form, installFolder);
 	}
 
@@ -242,7 +242,7 @@ public class UpdaterTests
 	}
 
 	[Fact]
-	public void Download_the_site_lacks_fails()
+	public void Download_of_a_file_the_site_lacks_fails()
 	{
 		string site = NewSite(Update("Stubs.dll", "1.0.1.0", "Stubs", "absent.zip"));
 		using (new UpdateSite(site))
